@@ -563,7 +563,7 @@ public partial class MainWindow : Window
                 // Keeps the first analysed window only while no finished episode has arrived.
                 // EpisodeCompleted overwrites it with the full episode.
                 Run(() => lastClip ??= clip);
-                var result = classifier.Classify(clip, token, warmUp: true, preferSpeed: true);
+                var result = classifier.Classify(clip, token, fast: true, streaming: true);
                 Run(() =>
                 {
                     // Maps the sound end from clip time to the session clock, assuming CapturedAt

@@ -77,10 +77,10 @@ public sealed class TemplateClassifier
         var levels = new double[(clip.Samples.Length + size - 1) / size];
         for (int index = 0; index < levels.Length; index++)
         {
-            int start = index * size, end = Math.Min(start + size, clip.Samples.Length);
+            int start = index * size, stop = Math.Min(start + size, clip.Samples.Length);
             double energy = 0;
-            for (int i = start; i < end; i++) energy += clip.Samples[i] * clip.Samples[i];
-            levels[index] = Math.Sqrt(energy / (end - start));
+            for (int i = start; i < stop; i++) energy += clip.Samples[i] * clip.Samples[i];
+            levels[index] = Math.Sqrt(energy / (stop - start));
         }
         if (levels.Length == 0) return clip;
         double background = levels.Order().ElementAt(levels.Length / 2);

@@ -1,0 +1,10 @@
+namespace BelneZa.Assistant.Core;
+
+public enum AssistantAccessView
+{
+    Workspace,
+    Checking,
+    SignIn,
+    Subscription,
+    Unavailable
+}
