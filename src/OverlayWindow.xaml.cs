@@ -107,7 +107,7 @@ public partial class OverlayWindow
         Height = naturalHeight * scale;
         var right = _overlaySettings.Corner is 1 or 3;
         var bottom = _overlaySettings.Corner is 2 or 3;
-        Left = right ? work.Left + margin : work.Right - Width - margin;
+        Left = right ? work.Right - Width - margin : work.Left + margin;
         Top = bottom ? work.Bottom - Height - margin : work.Top + margin;
     }
 
