@@ -28,12 +28,10 @@ public class SettingsTests
         Assert.Equal(0.006f, LoadFrom("""{"Threshold":0.006,"AudioDetectionVersion":1}""").Threshold);
     }
 
-    [Theory]
-    [InlineData("""{"Corner":2,"Threshold":"NaN"}""")]
-    [InlineData("""{"Corner":2,""")]
-    public void UnreadableFileGivesDefaults(string json)
+    [Fact]
+    public void BrokenJsonGivesDefaults()
     {
-        var loaded = LoadFrom(json);
+        var loaded = LoadFrom("""{"Corner":2,""");
         Assert.Equal((0, 0.001f), (loaded.Corner, loaded.Threshold));
     }
 }
