@@ -407,7 +407,12 @@ public partial class MainWindow : Window
             }));
     }
 
-    private void OpenAccount_Click(object sender, RoutedEventArgs e) => Process.Start(new ProcessStartInfo("https://helper.example/account") { UseShellExecute = true });
+    private void OpenAccount_Click(object sender, RoutedEventArgs e)
+    {
+        try { Process.Start(new ProcessStartInfo("https://helper.example/account") { UseShellExecute = true }); }
+        catch (System.ComponentModel.Win32Exception) { AccessStatus.Text = "Не удалось открыть браузер. Адрес: https://helper.example/account"; }
+    }
+
     /// <summary>
     /// Modifiers always appear in the order Ctrl, Shift, Alt. For example, Ctrl and Alt with F9
     /// give "Ctrl+Alt+F9", which the main tab shows as "CTRL + ALT + F9".
