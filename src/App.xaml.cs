@@ -1,11 +1,7 @@
-using Microsoft.Win32;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json;
 using System.Windows;
-using WIA = System.Windows.Interop;
-using WForms = System.Windows.Forms;
 namespace BelneZa.Assistant;
 
 public partial class App : Application

@@ -2,13 +2,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using BelneZa.Assistant.Core;
 using BelneZa.Assistant.Native;
-using ToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
 
 namespace BelneZa.Assistant;
 
