@@ -74,11 +74,11 @@ internal sealed class CorrelationFft
             // stride is 2, using entries 0 and 2.
             var half = length >> 1; var stride = size / length;
             for (int start = 0; start < size; start += length)
-                for (int offset = 0, plan = 0; offset < half; offset++, plan += stride)
+                for (int offset = 0, twiddle = 0; offset < half; offset++, twiddle += stride)
                 {
                     var a = start + offset; var b = a + half;
-                    var tr = real[b] * cosine[plan] - imaginary[b] * sine[plan];
-                    var ti = real[b] * sine[plan] + imaginary[b] * cosine[plan];
+                    var tr = real[b] * cosine[twiddle] - imaginary[b] * sine[twiddle];
+                    var ti = real[b] * sine[twiddle] + imaginary[b] * cosine[twiddle];
                     real[b] = real[a] - tr; imaginary[b] = imaginary[a] - ti;
                     real[a] += tr; imaginary[a] += ti;
                 }

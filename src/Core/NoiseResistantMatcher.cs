@@ -29,13 +29,13 @@ internal sealed class NoiseResistantMatcher
         foreach (var filter in Filters)
         {
         var filtered = Filter(audio, filter);
-        var pad = new double[filtered.Length + 1];
-        for (var n = 0; n < filtered.Length; n++) pad[n + 1] = pad[n] + filtered[n] * (double)filtered[n];
+        var integral = new double[filtered.Length + 1];
+        for (var n = 0; n < filtered.Length; n++) integral[n + 1] = integral[n] + filtered[n] * (double)filtered[n];
         var activity = new double[filtered.Length];
         // Activity is the energy within 120 samples (5 ms at 24 kHz) either side. The sound is
         // trimmed to where it exceeds 1.5% of the maximum, plus 480 samples (20 ms) each side; an
         // all-zero filtered signal finds nothing and stays untrimmed.
-        for (var i = 0; i < activity.Length; i++) activity[i] = pad[Math.Min(filtered.Length, i + 120)] - pad[Math.Max(0, i - 120)];
+        for (var i = 0; i < activity.Length; i++) activity[i] = integral[Math.Min(filtered.Length, i + 120)] - integral[Math.Max(0, i - 120)];
         var threshold = activity.Max() * 0.015;
         var first = Array.FindIndex(activity, x => x > threshold);
         var last = Array.FindLastIndex(activity, x => x > threshold);
@@ -204,7 +204,7 @@ internal sealed class NoiseResistantMatcher
         internal readonly float[] Samples;
         internal readonly int FullLength;
         internal readonly double Energy;
-        private readonly Dictionary<int, (float[] Direct, float[] Inverse)> spectra = new();
+        private readonly Dictionary<int, (float[] Real, float[] Imaginary)> spectra = new();
         public Reference(string group, float[] samples, int fullLength)
         {
             Group = group;
@@ -213,7 +213,7 @@ internal sealed class NoiseResistantMatcher
             Energy = samples.Sum(x => (double)x * x);
         }
 
-        internal (float[] Direct, float[] Inverse) Spectrum(int size)
+        internal (float[] Real, float[] Imaginary) Spectrum(int size)
         {
             if (spectra.TryGetValue(size, out var spectrum)) return spectrum;
             var real = new double[size];

@@ -72,7 +72,7 @@ public sealed class ProcessAudioCapture
         IMMDevice? device = null;
         IAudioClient? client = null;
         IAudioCaptureClient? capture = null;
-        using var gameEvent = new AutoResetEvent(false);
+        using var audioEvent = new AutoResetEvent(false);
         try
         {
             var iid = typeof(IAudioClient).GUID;
@@ -131,7 +131,7 @@ public sealed class ProcessAudioCapture
                 AudioInterop.StreamFlagLoopback | AudioInterop.StreamFlagEventCallback |
                 AudioInterop.StreamFlagAutoConvertPcm,
                 0, 0, in format, IntPtr.Zero));
-            Marshal.ThrowExceptionForHR(client.SetEventHandle(gameEvent.SafeWaitHandle.DangerousGetHandle()));
+            Marshal.ThrowExceptionForHR(client.SetEventHandle(audioEvent.SafeWaitHandle.DangerousGetHandle()));
             var captureIid = typeof(IAudioCaptureClient).GUID;
             Marshal.ThrowExceptionForHR(client.GetService(in captureIid, out var captureObject));
             capture = (IAudioCaptureClient)captureObject;
@@ -145,7 +145,7 @@ public sealed class ProcessAudioCapture
 
             // Index 1 is cancellation. The 60 ms timeout wakes the loop even without audio events,
             // so game exit and idle silence are still handled.
-            var handles = new WaitHandle[] { gameEvent, token.WaitHandle };
+            var handles = new WaitHandle[] { audioEvent, token.WaitHandle };
             var lastInputTicks = Stopwatch.GetTimestamp();
             while (!token.IsCancellationRequested)
             {
