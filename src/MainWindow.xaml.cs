@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     public MainWindow(IAssistantAccessService access, AssistantUpdateService? updates = null)
     {
         this.access = access;
-        this.updates = updates ?? new AssistantUpdateService(null);
+        this.updates = updates ?? new AssistantUpdateService();
         InitializeComponent();
         if (AudioCaptureCompatibility.Resolve(Environment.OSVersion.Version) == AudioCaptureMode.SystemOutput)
         {
@@ -745,7 +745,7 @@ public partial class MainWindow : Window
         {
             catalog = MerchantCatalog.Load();
             var messages = new List<string>();
-            if (catalog is not null) messages.AddRange(classifier.Load(Path.Combine(MerchantCatalog.Root, "Sounds"), true, "*.wav", null, false));
+            if (catalog is not null) messages.AddRange(classifier.Load(Path.Combine(MerchantCatalog.Root, "Sounds")));
             // Own recordings are always loaded, with catalog name resolution when a catalog
             // exists. Only the first message is shown.
             messages.AddRange(classifier.Load(Settings.ExamplesRoot, catalog is null, "*.wav", catalog is null ? null : name => catalog.ResolveGroupName(name), true));

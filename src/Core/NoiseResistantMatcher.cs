@@ -53,9 +53,9 @@ internal sealed class NoiseResistantMatcher
     internal MatchResult Classify(AudioClip clip, CancellationToken token, bool fast, bool streaming)
     {
         token.ThrowIfCancellationRequested();
-        if (Count == 0) return new(null, double.PositiveInfinity, false, null, "correlation", null, 0, 0, null, false, null);
+        if (Count == 0) return new(null, double.PositiveInfinity, false);
         var probe = TemplateClassifier.Resample(clip, Rate);
-        if (probe.Length < 1_200 || probe.Max(Math.Abs) < 0.0002f) return new(null, double.PositiveInfinity, true, null, "correlation", null, 0, 0, null, false, null);
+        if (probe.Length < 1_200 || probe.Max(Math.Abs) < 0.0002f) return new(null, double.PositiveInfinity, true);
         // Short probes are zero-padded to 12,000 samples (0.5 s) so references up to that length
         // still fit.
         if (probe.Length < 12_000) Array.Resize(ref probe, 12_000);
@@ -160,7 +160,7 @@ internal sealed class NoiseResistantMatcher
         var ranked = cosine.Values.OrderByDescending(x => x.Value).ThenBy(x => x.Group, StringComparer.Ordinal).ToArray();
         var prominent = prominence.Values.OrderByDescending(x => x.Value).ThenBy(x => x.Group, StringComparer.Ordinal).ToArray();
         // Empty when every reference is longer than the probe or has no energy.
-        if (ranked.Length == 0) return new(null, double.PositiveInfinity, true, null, "correlation", null, 0, 0, null, false, null);
+        if (ranked.Length == 0) return new(null, double.PositiveInfinity, true);
         var gap = ranked[0].Value - (ranked.Length > 1 ? ranked[1].Value : 0);
         var prominentGap = prominent[0].Value - (prominent.Length > 1 ? prominent[1].Value : 0);
         var evidence = new CorrelationEvidence(ranked[0].Group, ranked[0].Value, gap, prominent[0].Group, prominent[0].Value, prominentGap);
