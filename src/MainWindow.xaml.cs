@@ -45,12 +45,8 @@ public partial class MainWindow : Window
         InitializeComponent();
         if (AudioCaptureCompatibility.Resolve(Environment.OSVersion.Version) == AudioCaptureMode.SystemOutput)
         {
-            var message =
-                "Windows 10: экспериментальный режим. Считывается весь звук устройства вывода Windows по умолчанию, " +
-                "включая Discord, музыку и браузер. Приглуши лишние приложения и выбери для игры это же устройство. " +
-                "После смены наушников или колонок выключи и снова включи считывание.";
-            CaptureCompatibilityNotice.Text = message;
-            SettingsCaptureNotice.Text = message;
+            CaptureCompatibilityNotice.Text = AudioCaptureCompatibility.SystemOutputNotice;
+            SettingsCaptureNotice.Text = AudioCaptureCompatibility.SystemOutputNotice;
             CaptureCompatibilityNotice.Visibility = SettingsCaptureNotice.Visibility = Visibility.Visible;
         }
         // The tab is removed from view, but its controls still exist for the code that references

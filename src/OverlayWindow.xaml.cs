@@ -76,10 +76,10 @@ public partial class OverlayWindow
         var availableWidth = Math.Max(100, work.Width - margin * 2);
         var availableHeight = Math.Max(100, work.Height - margin * 2);
         const double slotWidth = 43;
-        const double minColumns = 6;
-        var preferred = Math.Max((int)minColumns,
+        const int minColumns = 6;
+        var preferred = Math.Max(minColumns,
             (int)Math.Floor((availableWidth / _overlaySettings.OverlayScale - 36) / slotWidth));
-        var columns = (int)minColumns;
+        var columns = minColumns;
         while (columns < Math.Min(_candidateCount, preferred) &&
                BaseHeight(columns) * _overlaySettings.OverlayScale > availableHeight)
         {

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using BelneZa.Assistant.Core;
 
 namespace BelneZa.Assistant;
 
@@ -18,7 +19,7 @@ public sealed class Settings
     public double OverlayOpacity { get; set; } = 0.92;
     public int Corner { get; set; }
     public double OverlayScale { get; set; } = 1.0;
-    public float Threshold { get; set; } = 0.001f;
+    public float Threshold { get; set; } = EventSegmenter.DefaultThreshold;
     public int AudioDetectionVersion { get; set; }
 
     public static Settings Load()
@@ -38,13 +39,13 @@ public sealed class Settings
             {
                 // Only the exact old value is replaced, and only before the version is stamped, so
                 // a threshold chosen later is kept once saved.
-                settings.Threshold = 0.001f;
+                settings.Threshold = EventSegmenter.DefaultThreshold;
             }
             settings.AudioDetectionVersion = 1;
             // NaN or infinity resets to 0.001; anything else is clamped to 0.001–0.04.
             settings.Threshold = float.IsFinite(settings.Threshold)
                 ? Math.Clamp(settings.Threshold, 0.001f, 0.04f)
-                : 0.001f;
+                : EventSegmenter.DefaultThreshold;
             // A binding with no key, or with neither of the two low modifier bits set, reverts to
             // the default G binding.
             if (settings.Key == 0 || (settings.Modifiers & 3) == 0)
