@@ -6,7 +6,7 @@ using System.Windows.Threading;
 namespace BelneZa.Assistant;
 
 /// <summary>
-/// 麦克风活动波形：由 ASR 上报 PCM 峰值，波形振幅跟随平滑后的电平。
+/// Listening waveform: the capture reports the PCM peak, and the wave amplitude follows the smoothed level.
 /// </summary>
 public sealed class ListeningWave : FrameworkElement
 {

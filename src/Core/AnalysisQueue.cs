@@ -3,8 +3,8 @@ namespace BelneZa.Assistant.Core;
 public sealed record AnalysisItem(AudioClip Clip, TimeSpan CapturedAt, bool IsEpisode);
 
 /// <summary>
-/// Speech may enter the search window many times per second. The latest snapshot supersedes an older one,
-/// while an explicit episode must survive long enough to judge it; never queue every accepted speech frame.
+/// Sound may enter the search window many times per second. The latest snapshot supersedes an older one,
+/// while an explicit episode must survive long enough to judge it; never queue every captured window.
 /// </summary>
 public sealed class AudioAnalysisQueue : IDisposable
 {

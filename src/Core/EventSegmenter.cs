@@ -1,7 +1,7 @@
 namespace BelneZa.Assistant.Core;
 
 /// <summary>
-/// Conservative silence-bounded utterance detector. Deliberately threshold-gated: only the utterance
+/// Conservative silence-bounded sound event detector. Deliberately threshold-gated: only the sound
 /// is retained, and it is handed on once it ends.
 /// </summary>
 public sealed class EventSegmenter(int sampleRate)
@@ -23,8 +23,8 @@ public sealed class EventSegmenter(int sampleRate)
         {
             var block = samples.Slice(offset, Math.Min(blockSize, samples.Length - offset));
             double square = 0; foreach (var value in block) square += value * value;
-            // Hysteresis: continue an already-started utterance at a lower level so breathy
-            // syllables or whispered vowels do not cut the utterance apart.
+            // Hysteresis: continue an already-started sound at a lower level so its quieter
+            // tail does not cut the sound apart.
             bool detected = Math.Sqrt(square / block.Length) >= (active ? Threshold * 0.12 : Threshold);
             if (!active)
             {
@@ -41,12 +41,12 @@ public sealed class EventSegmenter(int sampleRate)
             foreach (var value in block) episode.Add(value);
             // This counts consecutive quiet samples; any detected block resets it.
             quietSamples = detected ? 0 : quietSamples + block.Length;
-            // An utterance ends after 0.35 seconds of quiet or is cut off at 4 seconds.
+            // A sound ends after 0.35 seconds of quiet or is cut off at 4 seconds.
             if (quietSamples >= sampleRate * 0.35 || episode.Count >= sampleRate * 4) Finish();
         }
     }
 
-    /// <summary>Advances the quiet-tail counter with silent samples while an utterance is open.</summary>
+    /// <summary>Advances the quiet-tail counter with silent samples while a sound is open.</summary>
     public void PushSilence(int count)
     {
         if (!active) return;
